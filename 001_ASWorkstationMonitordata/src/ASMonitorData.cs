@@ -14,11 +14,7 @@ namespace ASWorkstationMonitor.data
         public int awaitingBackup { get; set; }
         public int awaitingUpload { get; set; }
         public int ageInSeconds { get; set; }
-        /// <summary>
-        /// The query returns UpdateAgeInSeconds, which does not match this name, so it stays 0 when
-        /// loaded from SQL.
-        /// </summary>
-        public int UpLoadAgeInSeconds { get; set; }
+        public int UpdateAgeInSeconds { get; set; }
         public WorkstationType workstationType { get; set; }
     }
 

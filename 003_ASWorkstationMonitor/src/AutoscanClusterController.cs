@@ -47,11 +47,7 @@ namespace ASWorkstationMonitor
             return Ok(result);
         }
 
-        /// <summary>
-        /// The leading slash makes this template relative to the site root rather than the prefix,
-        /// so cluster lookups normally arrive through the conventional ClusterApi route instead.
-        /// </summary>
-        [Route("/{id}")]
+        [Route("{id}")]
         [HttpGet]
         public IHttpActionResult Get(int id)
         {

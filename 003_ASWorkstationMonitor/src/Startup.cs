@@ -48,6 +48,8 @@ namespace ASWorkstationMonitor
 
             // Configure Web API for self-host.
             HttpConfiguration config = new HttpConfiguration();
+            // Attribute routes ([RoutePrefix], [Route]) of the controllers.
+            config.MapHttpAttributeRoutes();
             // Registered before ClusterApi so paths containing /workstation/ bind both ids; order
             // decides which template matches first.
             config.Routes.MapHttpRoute(

@@ -67,7 +67,8 @@ namespace ASWorkstationMonitor.data.api
                     }
                     var csi = new ConnectionStrItem
                     {
-                        Id = c,
+                        // Reported cluster ids are the entry's position + 1.
+                        Id = cCount + 1,
                         Name = connection.Name,
                         ConnectionString = connString,
                         Enabled = true

@@ -107,14 +107,14 @@ namespace ASWorkstationMonitor.data.api
                 s.awaitingBackup = aa.Next(5, 15);
                 s.workstationType = WorkstationType.MediaServer;
                 s.ageInSeconds = aa.Next(115, 125);
-                s.UpLoadAgeInSeconds = aa.Next(115, 125);
+                s.UpdateAgeInSeconds = aa.Next(115, 125);
                 w.id = 2;
                 w.name = "ADMIN";
                 w.awaitingUpload = aa.Next(5, 15);
                 w.awaitingBackup = aa.Next(95, 105);
                 w.workstationType = WorkstationType.Scanner;
                 w.ageInSeconds = aa.Next(115, 125);
-                w.UpLoadAgeInSeconds = aa.Next(115, 125);
+                w.UpdateAgeInSeconds = aa.Next(115, 125);
                 c.workstations[0] = s;
                 c.workstations[1] = w;
                 fake.Clusters[0] = c;
@@ -124,8 +124,8 @@ namespace ASWorkstationMonitor.data.api
 
         public Cluster ClusterById(int id)
         {
-            // First throws when no cluster has this id; only id 1 exists here.
-            return Fake().Clusters.First(c => c.id == id);
+            // Null when no cluster has this id; only id 1 exists here.
+            return Fake().Clusters.FirstOrDefault(c => c.id == id);
         }
 
         public List<string> Clusters()
@@ -336,8 +336,7 @@ namespace ASWorkstationMonitor.data.api
                     else
                     {
                         c.id = id;
-                        // This assumes the Id of the entry at position id-1 equals id; ids taken
-                        // from configuration indexes do not always line up this way.
+                        // The Id of the entry at position id-1 is id.
                         c.name = ConnectionStrings[id - 1].Name;
                     }
                     c.workstations = QueryWorkstations(db, 0);
