@@ -65,13 +65,13 @@ namespace SqlServerStandIn
                         else if (type == Login)
                         {
                             packetSize = BitConverter.ToInt32(message, 8);
-                            string database = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
+                            string catalog = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
                             reply.Write(LoginAck);
                             reply.Write((ushort)(10 + 2 * "SqlServer".Length));
                             reply.Write(new byte[] { 1, 0x74, 0, 0, 4 });
                             WriteName(reply, "SqlServer");
                             reply.Write(new byte[] { 15, 0, 0, 0 });
-                            WriteEnvironmentChange(reply, 1, database == "" ? "master" : database);
+                            WriteEnvironmentChange(reply, 1, catalog == "" ? "master" : catalog);
                             WriteEnvironmentChange(reply, 4, packetSize.ToString());
                             WriteDone(reply, 0, 0);
                         }
