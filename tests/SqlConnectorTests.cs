@@ -20,7 +20,8 @@ namespace Tests
             Assert.Equal(3, host.Clusters);
             Assert.Equal(new[] { true, false, true }, AutoscanClusterSQL.ConnectionStrings.ConvertAll(c => c.Enabled));
             Assert.Equal(new[] { 1, 2, 3 }, AutoscanClusterSQL.ConnectionStrings.ConvertAll(c => c.Id));
-            Assert.StartsWith("Data Source=127.0.0.1", AutoscanClusterSQL.ConnectionStrings[2].ConnectionString);
+            Assert.StartsWith("Server=127.0.0.1", AutoscanClusterSQL.ConnectionStrings[2].ConnectionString);
+            Assert.Equal(-1, AutoscanClusterSQL.ExecuteUpdateWorkstationQuery(1));
             Assert.Equal(0, ASMonitorSQLInitialiser.InitialiseConnections(true));
         }
 

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.ServiceProcess;
 using AsMonitorSvc;
+using ASWorkstationMonitor.data.api;
 using Xunit;
 
 namespace Tests
@@ -20,6 +21,7 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.Combine(folder, "webroot", "client"));
             File.WriteAllText(Path.Combine(folder, "webroot", "clusters.json"), "{\"clusters\":[]}");
+            File.WriteAllText(Path.Combine(folder, "webroot", "Client.exe"), "MZ");
             File.WriteAllText(Path.Combine(folder, "webroot", "client", "index.html"), "<p>client</p>");
             Environment.CurrentDirectory = folder;
             host = new TestHost(true);
@@ -40,6 +42,8 @@ namespace Tests
             Assert.Contains("\"name\":\"TESTING\"", body);
             Assert.Contains("\"name\":\"LAB1\"", body);
             Assert.Contains("\"name\":\"ADMIN\"", body);
+            AutoscanClusterSQL.ConnectionStrings = null;
+            Assert.Equal(new[] { "TESTING" }, new AutoscanClusterAPI(null).Clusters());
         }
 
         [Fact]
@@ -78,6 +82,7 @@ namespace Tests
             var file = host.Client.GetAsync("clusters.json").Result;
             Assert.Equal("application/json", file.Content.Headers.ContentType.MediaType);
             Assert.Equal("{\"clusters\":[]}", file.Content.ReadAsStringAsync().Result);
+            Assert.Equal("application/octet-stream", host.Client.GetAsync("Client.exe").Result.Content.Headers.ContentType.MediaType);
             Assert.Equal((HttpStatusCode.OK, "<p>client</p>"), host.Get("client/"));
             var (status, listing) = host.Get("");
             Assert.Equal(HttpStatusCode.OK, status);

@@ -12,7 +12,8 @@ namespace ASWorkstationMonitor
         public CustomContentTypeProvider()
         {
             Mappings.Add(".json", "application/json");
-            Mappings.Add(".exe", "application/octet-stream");
+            // The default map already holds .exe, so it is set, not added.
+            Mappings[".exe"] = "application/octet-stream";
         }
     }
 

@@ -189,7 +189,7 @@ namespace Microsoft.Owin.StaticFiles.ContentTypes
             { ".htm", "text/html" }, { ".html", "text/html" }, { ".css", "text/css" }, { ".js", "application/javascript" },
             { ".txt", "text/plain" }, { ".xml", "text/xml" }, { ".csv", "text/csv" }, { ".pdf", "application/pdf" },
             { ".zip", "application/zip" }, { ".png", "image/png" }, { ".jpg", "image/jpeg" }, { ".jpeg", "image/jpeg" },
-            { ".gif", "image/gif" }, { ".svg", "image/svg+xml" }, { ".ico", "image/x-icon" }, { ".woff", "font/woff" },
+            { ".gif", "image/gif" }, { ".svg", "image/svg+xml" }, { ".ico", "image/x-icon" }, { ".woff", "font/woff" }, { ".exe", "application/octet-stream" },
         };
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 
 
 namespace ASWorkstationMonitor.data.api
@@ -14,8 +15,7 @@ namespace ASWorkstationMonitor.data.api
         private static readonly string providerText = "provider=";
         private static readonly string UDLFile = "file name=";
         /// <summary>
-        /// Only the provider key is dropped here. "server spn" is matched as a substring of this
-        /// text, so any key that is a substring, including an empty one, is also dropped.
+        /// The keys dropped here, each followed by '='; a key is dropped only when it is one of them.
         /// </summary>
         private static readonly string knownUnsupportedParams = providerText + "server spn=;";
 
@@ -33,10 +33,10 @@ namespace ASWorkstationMonitor.data.api
                     {
                         foreach (string paramPairs in udlEntry.Split(';'))
                         {
-                            // A pair without '=' makes IndexOf return -1, and Substring then
-                            // throws.
+                            // A pair without '=', such as the empty one after a trailing ';', is skipped.
+                            if (paramPairs.IndexOf('=') < 0) continue;
                             string p = paramPairs.Substring(0, paramPairs.IndexOf('='));
-                            if (!knownUnsupportedParams.Contains(p.ToLower()))
+                            if (!knownUnsupportedParams.Split('=').Contains(p.ToLower()))
                             { 
                                 connStr = string.Format("{0}{1};", connStr, paramPairs);
                             }

@@ -29,8 +29,8 @@ namespace ASWorkstationMonitor.data.api
                 if (_connector == null)
                 {
                     // The choice is made once and cached, so connection strings added after the
-                    // first call do not switch a fake connector to SQL.
-                    if (AutoscanClusterSQL.ConnectionStrings.Count == 0) 
+                    // first call do not switch a fake connector to SQL. No list yet counts as none.
+                    if ((AutoscanClusterSQL.ConnectionStrings?.Count ?? 0) == 0) 
                         { _connector = new AutoscanClusterFake();}
                    else 
                         { _connector = new AutoscanClusterSQL();  }
@@ -244,19 +244,19 @@ namespace ASWorkstationMonitor.data.api
         /// failure, including a refused connection.
         /// </summary>
         public static int ExecuteUpdateWorkstationQuery(int index) {
-            using (IDbConnection c = ConnectionForCluster(index, true))
+            try
             {
-                try
+                using (IDbConnection c = ConnectionForCluster(index, true))
                 {
                     c.Execute(WSUpdateWSProcedureSQL);
                 }
-                catch (Exception e)
-                {
-                    Console.WriteLine(String.Format("Exception {0}",e.Message));
-                    return -1;
-                }
-                return 0;
             }
+            catch (Exception e)
+            {
+                Console.WriteLine(String.Format("Exception {0}",e.Message));
+                return -1;
+            }
+            return 0;
 
         }
 
@@ -336,8 +336,8 @@ namespace ASWorkstationMonitor.data.api
                     else
                     {
                         c.id = id;
-                        // The Id of the entry at position id-1 is id.
-                        c.name = ConnectionStrings[id - 1].Name;
+                        // The name of the enabled entry with this Id, which gave the connection.
+                        c.name = ConnectionStrings.Single(s => s.Id == id && s.Enabled).Name;
                     }
                     c.workstations = QueryWorkstations(db, 0);
                     return c;
@@ -388,8 +388,8 @@ namespace ASWorkstationMonitor.data.api
         {
             using (IDbConnection db = ConnectionForCluster(clusterId, false))
             {
-                // A failed query returns null, so Select throws here.
-                return QueryWorkstations(db).Select(w => w.name).ToList();
+                // A failed query gives null here instead of throwing.
+                return QueryWorkstations(db)?.Select(w => w.name).ToList();
             }
         }
     }
