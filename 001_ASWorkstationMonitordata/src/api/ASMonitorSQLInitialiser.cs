@@ -31,14 +31,14 @@ namespace ASWorkstationMonitor.data.api
                 {
                     if (udlEntry.ToLower().Contains(providerText))
                     {
-                        foreach (string paramPairs in udlEntry.Split(';'))
+                        foreach (string paramPair in udlEntry.Split(';'))
                         {
                             // A pair without '=', such as the empty one after a trailing ';', is skipped.
-                            if (paramPairs.IndexOf('=') < 0) continue;
-                            string p = paramPairs.Substring(0, paramPairs.IndexOf('='));
+                            if (paramPair.IndexOf('=') < 0) continue;
+                            string p = paramPair.Substring(0, paramPair.IndexOf('='));
                             if (!knownUnsupportedParams.Split('=').Contains(p.ToLower()))
                             { 
-                                connStr = string.Format("{0}{1};", connStr, paramPairs);
+                                connStr = string.Format("{0}{1};", connStr, paramPair);
                             }
                         }
                     }
