@@ -30,14 +30,13 @@ namespace ASWorkstationMonitor
                 // The relative path resolves against the working directory, not the executable
                 // folder.
                 var fileSystem = new PhysicalFileSystem(@".\webroot");
-                var options = new FileServerOptions
+                files = new FileServerOptions
                 {
                     EnableDefaultFiles = true,
                     EnableDirectoryBrowsing = true,
                     FileSystem = fileSystem,
                     StaticFileOptions = { ContentTypeProvider = new CustomContentTypeProvider() },
                 };
-                files = options;
                 // Set only after options were built, so a failed setup skips file serving but the
                 // API still starts.
                 FileServingisPossible = true;
